@@ -90,10 +90,10 @@ namespace NDISCustomApp
             RegistryKey registryKey2 = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\COM Name Arbiter", true);
 
             var comDB = (byte[])registryKey2.GetValue("ComDB");
-            // ComDB holds one bit per port, highest bit first: port 22 gives offset 2, bitLoc 2,
-            // mask 0x04.
+            // ComDB holds one bit per port, lowest bit first: port 22 gives offset 2, bitLoc 5,
+            // mask 0x20.
             int offset = (comPort - 1) / 8;
-            int bitLoc = 7 - ((comPort - 1) % 8);
+            int bitLoc = (comPort - 1) % 8;
             // Only the new port's bit is set; the bit of the port used before is left as it was.
             comDB[offset] |= (byte)(1 << bitLoc);
             registryKey2.SetValue("ComDB", comDB);
