@@ -69,6 +69,9 @@ namespace Tests
         public void RebootInAnyCaseRestartsTheKit()
         {
             Assert.Contains("shutdown.exe /r /f /t 0\n", Run(Exe, registry, "reboot"));
+            // Also when the interface's key is missing: there is then nothing to move.
+            Directory.Delete(Path.Combine(registry, "LocalMachine/system/currentcontrolset/enum"), true);
+            Assert.Contains("shutdown.exe /r /f /t 0\n", Run(Exe, registry, "REBOOT"));
         }
 
         [Fact]

@@ -50,12 +50,18 @@ namespace NDISCustomApp
             }
         }
 
-        // returns TRUE if comPort is NOT currently assigned to the passrhru device
+        // returns TRUE if comPort is NOT currently assigned to the passrhru device, FALSE when
+        // the device key is missing, as there is nothing to update
         public static bool CheckIfUpdateRequired(MyDevice myDevice, int comPort = newPort)
         {
             string registryPath = $@"SYSTEM\CurrentControlSet\Enum\USB\VID_18E1&PID_{(int)myDevice}&MI_04";
 
             RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(registryPath);
+            if (registryKey == null)
+            {
+                Logger.LogInfo($@"BootloaderUpdater: Error reading {registryPath}, no update");
+                return false;
+            }
             string[] registrySubkeys = registryKey.GetSubKeyNames();
 
             var subKey = registryKey.OpenSubKey(registrySubkeys[0], true);
