@@ -32,6 +32,8 @@ namespace NDISCustomApp
             string[] registrySubkeys = registryKey.GetSubKeyNames();
             var subKey = registryKey.OpenSubKey(registrySubkeys[0], true);
             var friendlyName = ((string)subKey.GetValue("FriendlyName"));
+            subKey.Close();
+            registryKey.Close();
             uint comPort = 0;
             try
             {
@@ -66,6 +68,8 @@ namespace NDISCustomApp
 
             var subKey = registryKey.OpenSubKey(registrySubkeys[0], true);
             var friendlyName = ((string) subKey.GetValue("FriendlyName"));
+            subKey.Close();
+            registryKey.Close();
 
             Logger.LogInfo($@"BootloaderUpdater: Checking {registryPath} for COM port {comPort}");
             // This is a substring test, so a check for port 2 also matches a name containing
@@ -103,6 +107,10 @@ namespace NDISCustomApp
             // Only the new port's bit is set; the bit of the port used before is left as it was.
             comDB[offset] |= (byte)(1 << bitLoc);
             registryKey2.SetValue("ComDB", comDB);
+            registryKey2.Close();
+            subSubKey.Close();
+            subKey.Close();
+            registryKey.Close();
 
             Logger.LogInfo($@"BootloaderUpdater: Updated {registryPath} to COM port {comPort}");
 
