@@ -95,8 +95,8 @@ namespace NDISCustomApp
         static void J2534PassthruOpen(int retries)
         {
             bool opened = false;
-            string passThruDevice = "CarDAQ-Plus 4";
-            J2534Lib.J2534DeviceAccess passTruDevice = new J2534Lib.J2534DeviceAccess();
+            string passThruDeviceName = "CarDAQ-Plus 4";
+            J2534Lib.J2534DeviceAccess passThruDeviceAccess = new J2534Lib.J2534DeviceAccess();
 
             // The loop stops at the first attempt where the device reports open, or after retries
             // - 1 attempts.
@@ -105,10 +105,10 @@ namespace NDISCustomApp
                 try
                 {
                     J2534Lib.Log.Logger.LogInfo("Attempting PT Open on device");
-                    passTruDevice.OpenJ2534Device(true, passThruDevice);
-                    opened = passTruDevice.J2534Device.isOpen;
+                    passThruDeviceAccess.OpenJ2534Device(true, passThruDeviceName);
+                    opened = passThruDeviceAccess.J2534Device.isOpen;
                     J2534Lib.Log.Logger.LogInfo("Attempting PT Close on device (1)");
-                    passTruDevice.CloseJ2534Device();
+                    passThruDeviceAccess.CloseJ2534Device();
                     if (!opened)
                     {
                         // The wait grows by 500 ms per attempt (500, 1000, 1500 …) and reaches the
@@ -128,7 +128,7 @@ namespace NDISCustomApp
                 {
                     // This close also runs after an exception; after a normal pass the device is
                     // closed a second time.
-                    passTruDevice.CloseJ2534Device();
+                    passThruDeviceAccess.CloseJ2534Device();
                 }
             }
         }
