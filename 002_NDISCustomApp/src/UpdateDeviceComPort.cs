@@ -31,7 +31,7 @@ namespace NDISCustomApp
             // Only the first instance subkey is read; an empty list throws here, outside the try.
             string[] registrySubkeys = registryKey.GetSubKeyNames();
             var subKey = registryKey.OpenSubKey(registrySubkeys[0], true);
-            var friendlyName = ((string)subKey.GetValue("FriendlyName"));
+            var friendlyName = (string)subKey.GetValue("FriendlyName");
             subKey.Close();
             registryKey.Close();
             uint comPort = 0;
@@ -52,7 +52,7 @@ namespace NDISCustomApp
             }
         }
 
-        // returns TRUE if comPort is NOT currently assigned to the passrhru device, FALSE when
+        // returns TRUE if comPort is NOT currently assigned to the passthru device, FALSE when
         // the device key is missing, as there is nothing to update
         public static bool CheckIfUpdateRequired(MyDevice myDevice, int comPort = newPort)
         {
@@ -67,7 +67,7 @@ namespace NDISCustomApp
             string[] registrySubkeys = registryKey.GetSubKeyNames();
 
             var subKey = registryKey.OpenSubKey(registrySubkeys[0], true);
-            var friendlyName = ((string) subKey.GetValue("FriendlyName"));
+            var friendlyName = (string)subKey.GetValue("FriendlyName");
             subKey.Close();
             registryKey.Close();
 
@@ -97,17 +97,17 @@ namespace NDISCustomApp
             var subSubKey = subKey.OpenSubKey("Device Parameters", true);
             subSubKey.SetValue("PortName", $"COM{comPort}");
 
-            RegistryKey registryKey2 = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\COM Name Arbiter", true);
+            RegistryKey comNameArbiterKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\COM Name Arbiter", true);
 
-            var comDB = (byte[])registryKey2.GetValue("ComDB");
+            var comDB = (byte[])comNameArbiterKey.GetValue("ComDB");
             // ComDB holds one bit per port, lowest bit first: port 22 gives offset 2, bitLoc 5,
             // mask 0x20.
             int offset = (comPort - 1) / 8;
             int bitLoc = (comPort - 1) % 8;
             // Only the new port's bit is set; the bit of the port used before is left as it was.
             comDB[offset] |= (byte)(1 << bitLoc);
-            registryKey2.SetValue("ComDB", comDB);
-            registryKey2.Close();
+            comNameArbiterKey.SetValue("ComDB", comDB);
+            comNameArbiterKey.Close();
             subSubKey.Close();
             subKey.Close();
             registryKey.Close();
