@@ -13,8 +13,8 @@ namespace NDISCustomApp
             /// <summary>
             /// The PID is written in decimal by the (int) interpolation, so CDPIV gives PID_1016.
             /// </summary>
-            GDP3 = 0x3F6,
-            CDPIV = 0x3F8,
+            GDP3 = 1014,
+            CDPIV = 1016,
         };
 
         public static uint GetComPortNumber(MyDevice myDevice)
