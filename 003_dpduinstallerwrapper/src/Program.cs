@@ -10,17 +10,17 @@ namespace dpdu_installer_wrapper
 
         static void Main(string[] args)
         {
-            var dpduInstallerExe = GetDpduInstallerName();
+            var ssm3InstallerExe = GetSsm3InstallerName();
 
             // Null means no matching installer, so nothing runs.
-            if (dpduInstallerExe != null)
+            if (ssm3InstallerExe != null)
             {
                 System.Diagnostics.Process proc = new System.Diagnostics.Process
                 {
                     StartInfo =
                     {
                         UseShellExecute = true,
-                        FileName = filePath + dpduInstallerExe,
+                        FileName = filePath + ssm3InstallerExe,
                         Arguments = "/S",
                         CreateNoWindow = false
                     }
@@ -32,7 +32,7 @@ namespace dpdu_installer_wrapper
             }
         }
 
-        static string GetDpduInstallerName()
+        static string GetSsm3InstallerName()
         {
             var d = new DirectoryInfo(filePath);
             // GetFiles throws if the folder is missing; when several files match, the first in
