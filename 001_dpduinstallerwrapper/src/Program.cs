@@ -23,7 +23,7 @@ namespace dpdu_installer_wrapper
                     StartInfo = new ProcessStartInfo
                     {
                         UseShellExecute = true,
-                        FileName = string.Format(filePath + @"{0}", dpduInstallerName),
+                        FileName = filePath + dpduInstallerName,
                         Arguments = "/S",
                         CreateNoWindow = false
                     }
